@@ -16,7 +16,7 @@ namespace tgopencvplugin {
 	/// </summary>
 	public class BallTracker : OpenCVPositionTracker {
 		/// <summary>
-		/// Hides the base PLUGIN_NAME; pluginName still returns the base value.
+		/// Hides the base PLUGIN_NAME; pluginName returns this one.
 		/// </summary>
 		public static string PLUGIN_NAME = "BallTracker";
 
@@ -33,8 +33,16 @@ namespace tgopencvplugin {
 		//Only count traqcks if the ball is between these sizes (radius in pixel).
 		private static int MIN_RADIUS = 5;
 		private static int MAX_RADIUS = 50;
-		//Plugin options.
-		private Dictionary<string, object> parameters = new Dictionary<string, object>();
+		//Plugin options: the starting ranges, in the channel order that setParameter takes.
+		private Dictionary<string, object> parameters = new Dictionary<string, object>() {
+			{"lowRange", new float[] {151, 0, 75}}, {"highRange", new float[] {255, 128, 128}}
+		};
+
+		public override string pluginName {
+			get {
+				return PLUGIN_NAME;
+			}
+		}
 		
 		public override object getParameter (string paramName)
 		{
@@ -104,6 +112,7 @@ namespace tgopencvplugin {
 				while (active) {
 					watch.Reset();
 					watch.Start();
+					checkReset(minimum, maximum);
 					includeBackslapHack.Clear();
 					excludeBackslapHack.Clear();
 					using (IplImage src = capture.QueryFrame()) {

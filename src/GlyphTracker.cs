@@ -20,6 +20,12 @@ namespace tgopencvplugin {
 		public static string PLUGIN_NAME = "GlyphTracker";
 		//Plugin options.
 		private Dictionary<string, object> parameters = new Dictionary<string, object>();
+
+		public override string pluginName {
+			get {
+				return PLUGIN_NAME;
+			}
+		}
 		
 		/// <summary>
 		/// Integer mean of the vertices, truncated; an empty sequence would divide by zero.
@@ -96,6 +102,7 @@ namespace tgopencvplugin {
 					//Start timing
 					watch.Reset();
 					watch.Start();
+					checkReset(minimum, maximum);
 					squaresSmall.Clear();
 					stars.Clear();
 					//Load a frame from the camera.
@@ -217,6 +224,8 @@ namespace tgopencvplugin {
 									arrSmall[0] = ((bestCenter.X - minimum[0]) / (maximum[0] - minimum[0]) -.5f) * 2.0f;
 									arrSmall[1] = ((bestCenter.Y - minimum[1]) / (maximum[1] - minimum[1]) -.5f) * 2.0f;
 									arrSmall[2] =((curSizeSmall - minimum[2]) / (maximum[2] - minimum[2]) -.5f) * 2.0f;
+									// The depth sample is doubled, so the depth can go beyond -1..1.
+									arrSmall[2] *= 2;
 								
 									//Smooth noise.
 									float alphaFactor = 0.25f;
@@ -226,9 +235,6 @@ namespace tgopencvplugin {
 										+ arrSmall[1] * alphaFactor;
 									currentPosition[2] = currentPosition[2] * (1.0f - alphaFactor)
 										+ arrSmall[2] * alphaFactor;
-									// The depth value is doubled after smoothing, so it can go
-									// beyond -1..1.
-									currentPosition[2] *= 2;
 								}
 								if (doOutline && previewBitmap == null) {
 									if (bestCur != null) {
@@ -249,7 +255,7 @@ namespace tgopencvplugin {
 										// frame width and height.
 										orgImage.DrawCircle(new CvPoint(
 											(int)((0.5f + currentPosition[0] / 2.0f) * orgImage.Width),
-											(int)((0.5f + currentPosition[2] / 2.0f) * orgImage.Height)),
+											(int)((0.5f + currentPosition[1] / 2.0f) * orgImage.Height)),
 											15, CvColor.Azure, 10);
 									}
 								}

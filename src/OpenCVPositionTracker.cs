@@ -17,8 +17,8 @@ namespace tgopencvplugin {
 	public abstract class OpenCVPositionTracker : PositionTrackerPlugin {
 		
 		/// <summary>
-		/// Name reported through pluginName; the subclasses declare their own PLUGIN_NAME, which
-		/// hides this one but is not what pluginName returns.
+		/// Name of the base class; each tracker declares its own PLUGIN_NAME, which its override
+		/// of pluginName returns.
 		/// </summary>
 		public static string PLUGIN_NAME = "CameraShapes";
 		/// <summary>
@@ -124,7 +124,7 @@ namespace tgopencvplugin {
 			return devices;
 		}
 
-		public string pluginName {
+		public virtual string pluginName {
 			get {
 				return PLUGIN_NAME;
 			}
@@ -143,6 +143,11 @@ namespace tgopencvplugin {
 				String[] devices = listDevices();
 				if (devices != null && devices.Length > 0) {
 					deviceName = devices[0];
+				}
+			}
+			if (additionalParams != null) {
+				foreach (KeyValuePair<string, object> param in additionalParams) {
+					setParameter(param.Key, param.Value);
 				}
 			}
 			this.deviceName = deviceName;
@@ -187,6 +192,21 @@ namespace tgopencvplugin {
 		
 		public void resetPosition() {
 			reset = true;
+		}
+
+		/// <summary>
+		/// Called by the processing loop on each frame: after resetPosition, the calibration starts
+		/// over from the trackers' starting bounds and a zero position.
+		/// </summary>
+		protected void checkReset(float[] minimum, float[] maximum) {
+			if (reset) {
+				reset = false;
+				for (int i = 0; i < 3; i++) {
+					minimum[i] = 10.0f;
+					maximum[i] = -5.0f;
+					currentPosition[i] = 0;
+				}
+			}
 		}
 		
 		/// <summary>

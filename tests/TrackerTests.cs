@@ -31,6 +31,75 @@ namespace tgopencvplugin.Tests {
 		}
 
 		[Fact]
+		public void HostFindsEachTrackerUnderItsOwnName() {
+			List<PositionTrackerPlugin> plugins = typeof(OpenCVPositionTracker).Assembly.GetTypes()
+				.Where(type => typeof(PositionTrackerPlugin).IsAssignableFrom(type) && !type.IsAbstract)
+				.Select(type => (PositionTrackerPlugin)Activator.CreateInstance(type)).ToList();
+			Assert.Equal(new[] { "BallTracker", "GlyphTracker" }, plugins.Select(plugin => plugin.pluginName).OrderBy(name => name));
+			foreach (PositionTrackerPlugin plugin in plugins) {
+				plugin.setup("Video Device 0", 0.5f, false, false);
+				Assert.StartsWith(plugin.pluginName + " ", plugin.configDescription());
+			}
+			Assert.Null(new BallTracker().getInstructions());
+			Assert.EndsWith(".pdf", new GlyphTracker().getInstructions());
+		}
+
+		[Fact]
+		public void ExtraParametersOfSetupChooseTheBallColour() {
+			using (Cameras cameras = new Cameras()) {
+				cameras.Ball(0, "a", 1, 320, Color.FromArgb(0, 200, 0));
+				// Given in reverse channel order: red, green, blue.
+				float[] low = { 0, 150, 0 };
+				float[] high = { 100, 255, 100 };
+				BallTracker green = new BallTracker();
+				BallTracker standard = new BallTracker();
+				green.setup(null, 0.5f, false, false, new Dictionary<string, object> { { "lowRange", low }, { "highRange", high } });
+				standard.setup(null, 0.5f, false, false);
+				Assert.Same(low, green.getParameter("lowRange"));
+				Assert.Same(high, green.getParameter("highRange"));
+				cameras.Start(green);
+				cameras.Start(standard);
+				Assert.True(Cameras.Sees(green, p => p[0] != 0));
+				Assert.Equal(new float[3], standard.getCurrentPosition(false));
+			}
+		}
+
+		[Fact]
+		public void ResetStartsTheCalibrationOver() {
+			using (Cameras cameras = new Cameras()) {
+				cameras.Ball(0, "a", 1, 480, Cameras.BallColour);
+				BallTracker tracker = new BallTracker();
+				tracker.setup(null, 0.5f, false, false);
+				cameras.Start(tracker);
+				Assert.True(Cameras.Sees(tracker, p => p[0] < -0.9f));
+				tracker.resetPosition();
+				Assert.True(Cameras.Sees(tracker, p => p[0] > -0.5f));
+				Assert.True(Cameras.Sees(tracker, p => p[0] < -0.9f));
+			}
+		}
+
+		// A dark square with a light triangle, a third to a sixth of its area, centred at (x, 240).
+		static void Glyph(Graphics g, int x) {
+			g.FillRectangle(Brushes.Black, x - 40, 200, 80, 80);
+			g.FillPolygon(Brushes.White, new[] { new Point(x, 215), new Point(x + 22, 253), new Point(x - 22, 253) });
+		}
+
+		[Fact]
+		public void GlyphTrackerFollowsTheGlyphAndStaysBounded() {
+			using (Cameras cameras = new Cameras()) {
+				cameras.Frames(0, "a", 8, g => Glyph(g, 480));
+				cameras.Frames(0, "b", 8, g => Glyph(g, 100));
+				GlyphTracker tracker = new GlyphTracker();
+				tracker.setup(null, 0.5f, false, false);
+				cameras.Start(tracker);
+				Assert.True(Cameras.Sees(tracker, p => p[0] < -0.2f));
+				Assert.True(Cameras.Sees(tracker, p => p[0] > 0.2f));
+				// Some hundred frames.
+				Assert.False(Cameras.Sees(tracker, p => p.Any(v => Math.Abs(v) > 2), 3000));
+			}
+		}
+
+		[Fact]
 		public void ListDevicesNamesEachCamera() {
 			using (Cameras cameras = new Cameras()) {
 				cameras.Ball(0, "a", 1, 320, Cameras.BallColour);
