@@ -169,8 +169,8 @@ namespace tgopencvplugin {
 											bestCur = square;
 											break;
 										}
-										if (bestCur != null) break;
 									}
+									if (bestCur != null) break;
 								}
 								//If there are no perfect glyphs, search for a small square containing the last center.
 								if (bestCur == null) {
