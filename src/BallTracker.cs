@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Threading;
@@ -106,15 +105,11 @@ namespace tgopencvplugin {
 				sizes[1] = (int)capture.GetCaptureProperty(CaptureProperty.FrameHeight) / 2;
 				sizes[2] = sizes[0] * sizes[1] / 32;
 				int[] area = { sizes[2] / 6, sizes[2] };
-				ArrayList includeBackslapHack = new ArrayList();
-				ArrayList excludeBackslapHack = new ArrayList();
 				float[] arrSmall = new float[3];
 				while (active) {
 					watch.Reset();
 					watch.Start();
 					checkReset(minimum, maximum);
-					includeBackslapHack.Clear();
-					excludeBackslapHack.Clear();
 					using (IplImage src = capture.QueryFrame()) {
 						using (IplImage imgYCbCr = new IplImage(src.Size, BitDepth.U8, 1)) {
 							//Keep the original image around.
@@ -144,10 +139,8 @@ namespace tgopencvplugin {
 									}
 								}
 							}
-							float backslapHackArea;
 							// On this axis the circle radius stands in for depth.
 							if (bestRadius > MIN_RADIUS) {
-								backslapHackArea = bestRadius;
 								if (bestCenter.X < minimum[0]) {
 									minimum[0] = bestCenter.X;
 								}
@@ -160,11 +153,11 @@ namespace tgopencvplugin {
 								if (bestCenter.Y > maximum[1]) {
 									maximum[1] = bestCenter.Y;
 								}
-								if (backslapHackArea < minimum[2]) {
-									minimum[2] = backslapHackArea;
+								if (bestRadius < minimum[2]) {
+									minimum[2] = bestRadius;
 								}
-								if (backslapHackArea > maximum[2]) {
-									maximum[2] = backslapHackArea;
+								if (bestRadius > maximum[2]) {
+									maximum[2] = bestRadius;
 								}
 								//Check for bad max/ min values and restart.
 								if (minimum[0] == maximum[0]) {
@@ -185,7 +178,7 @@ namespace tgopencvplugin {
 								//Normal case.
 								arrSmall[0] = ((bestCenter.X - minimum[0]) / (maximum[0] - minimum[0]) -.5f) * 2.0f;
 								arrSmall[1] = ((bestCenter.Y - minimum[1]) / (maximum[1] - minimum[1]) -.5f) * 2.0f;
-								arrSmall[2] =((backslapHackArea - minimum[2]) / (maximum[2] - minimum[2]) -.5f) * 2.0f;
+								arrSmall[2] =((bestRadius - minimum[2]) / (maximum[2] - minimum[2]) -.5f) * 2.0f;
 							
 								//Smooth noise.
 								currentPosition[0] = currentPosition[0] * (1.0f - ALPHA_FACTOR)
