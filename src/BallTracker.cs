@@ -111,18 +111,18 @@ namespace tgopencvplugin {
 					watch.Start();
 					checkReset(minimum, maximum);
 					using (IplImage src = capture.QueryFrame()) {
-						using (IplImage imgYCbCr = new IplImage(src.Size, BitDepth.U8, 1)) {
+						using (IplImage imgGray = new IplImage(src.Size, BitDepth.U8, 1)) {
 							//Keep the original image around.
 							IplImage orgImage = src;
 							//Convert the image to grayscale, only keeping pixels from the relevant color
 							//range, discarding all others.
-							Cv.InRangeS(src, lowRange, highRange, imgYCbCr);
+							Cv.InRangeS(src, lowRange, highRange, imgGray);
 							//Find the biggest circle of the right size.
 							CvPoint2D32f bestCenter = new CvPoint2D32f(0, 0);
 							float bestRadius = -1;
 							using (CvMemStorage tmpStorage = new CvMemStorage()) {
 								//Iterate over the individual contours to find the biggest circle which fits.
-								using (CvContourScanner contourScanner = new CvContourScanner(imgYCbCr, tmpStorage, CvContour.SizeOf, ContourRetrieval.Tree, ContourChain.ApproxSimple)) {
+								using (CvContourScanner contourScanner = new CvContourScanner(imgGray, tmpStorage, CvContour.SizeOf, ContourRetrieval.Tree, ContourChain.ApproxSimple)) {
 									foreach (CvSeq<CvPoint> curContour in contourScanner) {
 										CvPoint2D32f curCenter;
 										float curRadius;

@@ -107,18 +107,18 @@ namespace tgopencvplugin {
 					stars.Clear();
 					//Load a frame from the camera.
 					using (IplImage src = capture.QueryFrame()) {
-						using (IplImage imgYCbCr = new IplImage(src.Size, BitDepth.U8, 1)) {
+						using (IplImage imgGray = new IplImage(src.Size, BitDepth.U8, 1)) {
 							//Keep the original image around.
 							IplImage orgImage = src;
 							//Convert the image to grayscale.
-							Cv.CvtColor(src, imgYCbCr, ColorConversion.BgrToGray);
+							Cv.CvtColor(src, imgGray, ColorConversion.BgrToGray);
 							//Blur away some noise.
-							Cv.Smooth(imgYCbCr, imgYCbCr, SmoothType.Gaussian, 9);
+							Cv.Smooth(imgGray, imgGray, SmoothType.Gaussian, 9);
 							//Filter!
-							Cv.Laplace(imgYCbCr, imgYCbCr, ApertureSize.Size7);
+							Cv.Laplace(imgGray, imgGray, ApertureSize.Size7);
 							using (CvMemStorage tmpStorage = new CvMemStorage()) {
 								//Iterate over the individual contours to find circles which match our glyph patterns.
-								using (CvContourScanner contourScanner = new CvContourScanner(imgYCbCr, tmpStorage, CvContour.SizeOf, ContourRetrieval.Tree, ContourChain.ApproxSimple)) {
+								using (CvContourScanner contourScanner = new CvContourScanner(imgGray, tmpStorage, CvContour.SizeOf, ContourRetrieval.Tree, ContourChain.ApproxSimple)) {
 									foreach (CvSeq<CvPoint> curContour in contourScanner) {
 										// The 6% perimeter tolerance collapses noisy outlines to a
 										// few corners, so squares come out with 4 vertices and
