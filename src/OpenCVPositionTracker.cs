@@ -255,7 +255,6 @@ namespace tgopencvplugin {
 			if (src == null) {
 				throw new ArgumentNullException("src");
 			}
-			BitDepth srcDepth = src.Depth;
 			Bitmap dst = new Bitmap(src.ROI.Width, src.ROI.Height, pf);
 			try {
 				convertToBitmap(src, dst);
@@ -288,64 +287,62 @@ namespace tgopencvplugin {
 				}
 				dst.Palette = dstPalette;
 			}
-			IplImage img2;
+			IplImage img;
 			// Non-8-bit images are converted to an 8-bit copy first. Float images are stretched to
 			// 0..255 by min/max before the conversion.
 			if (src.Depth != BitDepth.U8) {
-				img2 = new IplImage(src.Size, BitDepth.U8, src.NChannels);
+				img = new IplImage(src.Size, BitDepth.U8, src.NChannels);
 				using (IplImage tmpSrc = src.Clone()) {
 					if (src.Depth == BitDepth.F32 ||
 					   src.Depth == BitDepth.F64) {
 						tmpSrc.Normalize(tmpSrc, 255, 0, NormType.MinMax);
 					}
-					tmpSrc.ConvertScaleAbs(img2);
+					tmpSrc.ConvertScaleAbs(img);
 				}
 			} else {
-				img2 = src;
+				img = src;
 			}
-			Bitmap dstForParallel = dst;
-			int width2 = img2.ROI.Width;
-			int height2 = img2.ROI.Height;
-			Rectangle rect = new Rectangle(0, 0, width2, height2);
+			int width = img.ROI.Width;
+			int height = img.ROI.Height;
+			Rectangle rect = new Rectangle(0, 0, width, height);
 			BitmapData bitmapData = null;
 			try {
-				bitmapData = dstForParallel.LockBits(rect,
+				bitmapData = dst.LockBits(rect,
 					ImageLockMode.WriteOnly, dstPixelFormat);
-				IntPtr scan02 = img2.ImageData;
-				byte* p2 = (byte*) scan02.ToPointer();
-				byte* p3 = (byte*) bitmapData.Scan0.ToPointer();
-				int origX2 = img2.ROI.X;
-				int origY2 = img2.ROI.Y;
-				int step2 = img2.WidthStep;
+				byte* srcPtr = (byte*) img.ImageData.ToPointer();
+				byte* dstPtr = (byte*) bitmapData.Scan0.ToPointer();
+				int origX = img.ROI.X;
+				int origY = img.ROI.Y;
+				int step = img.WidthStep;
 				// Bitmap rows are padded to 4 bytes, for example 641 * 3 = 1923 bytes rounds up to
 				// 1924.
-				int stride2 = (img2.ROI.Width * img2.NChannels + 3) / 4 * 4;
-				int stride3 = bitmapData.Stride;
-				int nChannels2 = img2.NChannels;
+				int stride = (img.ROI.Width * img.NChannels + 3) / 4 * 4;
+				int bitmapStride = bitmapData.Stride;
+				int nChannels = img.NChannels;
 				switch (dstPixelFormat) {
 				case PixelFormat.Format1bppIndexed:
-					int x3 = origX2;
+					int x = origX;
 					byte bitByte = 0;
-					for (int y = origY2; y < height2; y++) {
+					for (int y = origY; y < height; y++) {
 						// Packs 8 source pixels into each byte, most significant bit first; a zero
 						// pixel clears the bit and any other value sets it.
-						for (int xByte = 0; xByte < stride3; xByte++) {
-							if (x3 >= width2) {
+						for (int xByte = 0; xByte < bitmapStride; xByte++) {
+							if (x >= width) {
 								continue;
 							}
 							for (int bitIndex = 0; bitIndex < 8; bitIndex++) {
 								byte bitMask = (byte)(0x80 >> bitIndex);
-								if (x3 < width2 && p2[step2 * y + x3] == 0) {
+								if (x < width && srcPtr[step * y + x] == 0) {
 									bitByte &= (byte)(bitMask ^ 0xff);
 								} else {
 									bitByte |= bitMask;
 								}
-								x3++;
+								x++;
 							}
-							p3[xByte] = bitByte;
+							dstPtr[xByte] = bitByte;
 						}
-						x3 = origX2;
-						p3 += stride3;
+						x = origX;
+						dstPtr += bitmapStride;
 					}
 					break;
 				case PixelFormat.Format24bppRgb:
@@ -353,29 +350,29 @@ namespace tgopencvplugin {
 				case PixelFormat.Format32bppArgb:
 					// Copies row by row when the row padding differs or only an ROI is used;
 					// otherwise one block copy of the whole image is enough.
-					if (step2 != stride2 || img2.ROI.Size != img2.Size) {
-						for (int y2 = 0; y2 < height2; y2++) {
-							int src_offset3 = (y2 + origY2) * step2 + origX2 * nChannels2;
-							int dst_offset2 = y2 * stride2;
-							OpenCvSharp.Utilities.Util.CopyMemory(p3 + dst_offset2, p2 + src_offset3, width2 * nChannels2);
+					if (step != stride || img.ROI.Size != img.Size) {
+						for (int y = 0; y < height; y++) {
+							int srcOffset = (y + origY) * step + origX * nChannels;
+							int dstOffset = y * stride;
+							OpenCvSharp.Utilities.Util.CopyMemory(dstPtr + dstOffset, srcPtr + srcOffset, width * nChannels);
 						}
 					} else {
-						OpenCvSharp.Utilities.Util.CopyMemory(p3, p2, img2.ImageSize);
+						OpenCvSharp.Utilities.Util.CopyMemory(dstPtr, srcPtr, img.ImageSize);
 					}
 					break;
 				default:
 					throw new NotSupportedException();
 				}
 			} finally {
-				dstForParallel.UnlockBits(bitmapData);
+				dst.UnlockBits(bitmapData);
 			}
 			// Bitmaps are top-down, so images with a bottom-left origin are flipped vertically.
 			if (src.Origin == ImageOrigin.BottomLeft) {
 				dst.RotateFlip(RotateFlipType.RotateNoneFlipY);
 			}
 			// Only the temporary 8-bit copy is disposed; the caller's image is left alone.
-			if (img2 != src) {
-				img2.Dispose();
+			if (img != src) {
+				img.Dispose();
 			}
 		}
 	}
